@@ -263,6 +263,19 @@ static char16_t *filter(const char16_t *s, int takeOut, const char16_t **first, 
     return out;
 }
 
+/* A call starts for the signed-in local user, with none of its strings NULL. */
+static int starts(int32_t userId, const char16_t *const *strings, uint32_t n)
+{
+    while (n--)
+    {
+        if (!strings[n])
+        {
+            return 0;
+        }
+    }
+    return userId == LocalUserId;
+}
+
 static int32_t filterComment(const char16_t *comment, int takeOut, void (*callback)(int32_t, const char16_t *))
 {
     const char16_t *first;
@@ -308,7 +321,7 @@ static intptr_t verify(const char16_t *s, int root)
 
 int32_t StringService_VerifyStringAsync(int32_t userId, const char16_t *s, ObjectResultCallback callback, intptr_t userData)
 {
-    if (userId != LocalUserId || !s)
+    if (!starts(userId, &s, 1))
     {
         return 0;
     }
@@ -318,14 +331,7 @@ int32_t StringService_VerifyStringAsync(int32_t userId, const char16_t *s, Objec
 
 int32_t StringService_VerifyStringsAsync(int32_t userId, const char16_t **s, uint32_t n, ObjectResultCallback callback, intptr_t userData)
 {
-    for (uint32_t i = 0; i < n; i++)
-    {
-        if (!s[i])
-        {
-            return 0;
-        }
-    }
-    if (userId != LocalUserId)
+    if (!starts(userId, s, n))
     {
         return 0;
     }
@@ -351,7 +357,7 @@ static void setPresence(int active, const char16_t *presence)
 
 int32_t SetPresence(int32_t userId, const char16_t *text, void (*callback)(int32_t, int32_t))
 {
-    if (userId != LocalUserId || !text)
+    if (!starts(userId, &text, 1))
     {
         return 0;
     }
@@ -434,7 +440,7 @@ static intptr_t record(const char16_t *xuid, const Filters *f, int root)
 
 int32_t PresenceService_GetPresenceAsync(int32_t userId, const char16_t *xuid, ObjectResultCallback callback, intptr_t userData)
 {
-    if (userId != LocalUserId || !xuid)
+    if (!starts(userId, &xuid, 1))
     {
         return 0;
     }
@@ -444,14 +450,7 @@ int32_t PresenceService_GetPresenceAsync(int32_t userId, const char16_t *xuid, O
 
 static int32_t getMany(int32_t userId, const char16_t **xuids, uint32_t n, const Filters *f, ObjectResultCallback callback, intptr_t userData)
 {
-    for (uint32_t i = 0; i < n; i++)
-    {
-        if (!xuids[i])
-        {
-            return 0;
-        }
-    }
-    if (userId != LocalUserId)
+    if (!starts(userId, xuids, n))
     {
         return 0;
     }
@@ -544,7 +543,7 @@ intptr_t PresenceService_CreatePresenceData(const char16_t *scid, const char16_t
 
 int32_t PresenceService_SetPresenceAsync(int32_t userId, uint8_t isUserActiveInTitle, intptr_t presenceData, GenericActionCallback callback, intptr_t userData)
 {
-    if (userId != LocalUserId)
+    if (!starts(userId, NULL, 0))
     {
         return 0;
     }
@@ -587,6 +586,7 @@ int32_t InitializePlugin(int32_t creationFlags)
     return 0;
 }
 
+/* A game may call it each frame: the stand-in completes every call at once, so nothing is queued. */
 int32_t UpdatePlugin(void)
 {
     return 0;
