@@ -59,7 +59,9 @@ namespace TextSystems.Tests
                     dup2(saved, 2);
                 }
             }
-            return File.ReadAllText(path);
+            string written = File.ReadAllText(path);
+            File.Delete(path);
+            return written;
         }
 
         [Fact]
