@@ -93,14 +93,21 @@ namespace TextSystems
         [UnityAOT.MonoPInvokeCallback(typeof(VirtualKeyboardInputStringCallback))]
         public static void VirtualKeyboardInputStringCallbackThunk(int resultType, int resultCode, IntPtr resultData)
         {
-            if (OnVirtualKeyboardInput != null)
+            try
             {
-                string resultString = "";
-                if (resultData != IntPtr.Zero)
+                if (OnVirtualKeyboardInput != null)
                 {
-                    resultString = Marshal.PtrToStringUni(resultData);
+                    string resultString = "";
+                    if (resultData != IntPtr.Zero)
+                    {
+                        resultString = Marshal.PtrToStringUni(resultData);
+                    }
+                    OnVirtualKeyboardInput((UnityPlugin.AsyncStatus)resultType, resultCode, resultString);
                 }
-                OnVirtualKeyboardInput((UnityPlugin.AsyncStatus)resultType, resultCode, resultString);
+            }
+            catch (Exception e)
+            {
+                UnityPlugin.TextSystemsLog.LogCallbackException(UnityPlugin.Utils.FormatException(e));
             }
         }
 

@@ -146,6 +146,18 @@ namespace TextSystems.Tests
             log = NativeStandardError(() => Assert.NotNull(PresenceService.SetPresenceAsync(1, true, null, (op, result) => throw new InvalidOperationException("set broke"))));
             Assert.Contains("set broke", log);
             Assert.Equal(VerifyStringResultCode.Success, Get<VerifyStringResult>(cb => StringService.VerifyStringAsync(1, "fine", cb)).ResultCode);
+
+            TextSystemsManager.VirtualKeyboardInputStringDelegate keyboardThrower = (status, code, text) => throw new InvalidOperationException("keyboard broke");
+            TextSystemsManager.OnVirtualKeyboardInput += keyboardThrower;
+            using (FileStream noInput = File.OpenRead("/dev/null"))
+            {
+                int savedInput = dup(0);
+                dup2((int)noInput.SafeFileHandle.DangerousGetHandle(), 0);
+                log = NativeStandardError(() => Assert.True(TextSystemsManager.VirtualKeyboardGetTextAsync("", "Name", "", 0)));
+                dup2(savedInput, 0);
+            }
+            TextSystemsManager.OnVirtualKeyboardInput -= keyboardThrower;
+            Assert.Contains("keyboard broke", log);
         }
 
         [Fact]
