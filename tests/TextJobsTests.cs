@@ -42,22 +42,28 @@ namespace TextSystems.Tests
         [DllImport("libc.so.6")]
         static extern int dup2(int fd, int to);
 
+        // Runs action with the native descriptor fd pointing at file.
+        static void WithDescriptor(int fd, FileStream file, Action action)
+        {
+            int saved = dup(fd);
+            dup2((int)file.SafeFileHandle.DangerousGetHandle(), fd);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                dup2(saved, fd);
+            }
+        }
+
         // What the native stand-in writes to standard error while action runs.
         static string NativeStandardError(Action action)
         {
             string path = Path.GetTempFileName();
             using (FileStream file = File.OpenWrite(path))
             {
-                int saved = dup(2);
-                dup2((int)file.SafeFileHandle.DangerousGetHandle(), 2);
-                try
-                {
-                    action();
-                }
-                finally
-                {
-                    dup2(saved, 2);
-                }
+                WithDescriptor(2, file, action);
             }
             string written = File.ReadAllText(path);
             File.Delete(path);
@@ -151,10 +157,7 @@ namespace TextSystems.Tests
             TextSystemsManager.OnVirtualKeyboardInput += keyboardThrower;
             using (FileStream noInput = File.OpenRead("/dev/null"))
             {
-                int savedInput = dup(0);
-                dup2((int)noInput.SafeFileHandle.DangerousGetHandle(), 0);
-                log = NativeStandardError(() => Assert.True(TextSystemsManager.VirtualKeyboardGetTextAsync("", "Name", "", 0)));
-                dup2(savedInput, 0);
+                WithDescriptor(0, noInput, () => log = NativeStandardError(() => Assert.True(TextSystemsManager.VirtualKeyboardGetTextAsync("", "Name", "", 0))));
             }
             TextSystemsManager.OnVirtualKeyboardInput -= keyboardThrower;
             Assert.Contains("keyboard broke", log);
