@@ -174,7 +174,7 @@ namespace TextSystems {
     public string Presence { 
         get {
                 return UnityPlugin.Utils.MarshalCachedString(ref m_Presence, () => {
-                    return (System.IntPtr) TextSystems.PresenceTitleRecordPlugin.PresenceTitleRecord_Presence(this.m_Self);
+                    return TextSystems.PresenceTitleRecordPlugin.PresenceTitleRecord_Presence(this.m_Self);
                 }); }
     }
 
@@ -189,7 +189,7 @@ namespace TextSystems {
     public string TitleName { 
         get {
                 return UnityPlugin.Utils.MarshalCachedString(ref m_TitleName, () => {
-                    return (System.IntPtr) TextSystems.PresenceTitleRecordPlugin.PresenceTitleRecord_TitleName(this.m_Self);
+                    return TextSystems.PresenceTitleRecordPlugin.PresenceTitleRecord_TitleName(this.m_Self);
                 }); }
     }
 
@@ -295,7 +295,7 @@ namespace TextSystems {
     public string FirstOffendingSubstring { 
         get {
                 return UnityPlugin.Utils.MarshalCachedString(ref m_FirstOffendingSubstring, () => {
-                    return (System.IntPtr) TextSystems.VerifyStringResultPlugin.VerifyStringResult_FirstOffendingSubstring(this.m_Self);
+                    return TextSystems.VerifyStringResultPlugin.VerifyStringResult_FirstOffendingSubstring(this.m_Self);
                 }); }
     }
 
