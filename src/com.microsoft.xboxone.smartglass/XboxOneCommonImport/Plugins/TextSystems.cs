@@ -241,14 +241,12 @@ namespace TextSystems {
     
     public static GetObjectAsyncOp<VerifyStringResult> VerifyStringAsync(int userId, string toVerify, GetObjectAsyncOp<VerifyStringResult>.GetObjectAsyncCallback callback) {
       GetObjectAsyncOp<VerifyStringResult> request = new GetObjectAsyncOp<VerifyStringResult>(callback);
-      bool success = TextSystems.StringServicePlugin.StringService_VerifyStringAsync(userId, toVerify, ObjectVerifyStringAsyncThunk, request.GetHandle());
-      return request.Validate(success); 
+      return request.Validate(TextSystems.StringServicePlugin.StringService_VerifyStringAsync(userId, toVerify, ObjectVerifyStringAsyncThunk, request.GetHandle()));
     }
     
     public static GetObjectAsyncOp<VerifyStringResultList> VerifyStringsAsync(int userId, string[] toVerify, GetObjectAsyncOp<VerifyStringResultList>.GetObjectAsyncCallback callback) {
       GetObjectAsyncOp<VerifyStringResultList> request = new GetObjectAsyncOp<VerifyStringResultList>(callback);
-      bool success = TextSystems.StringServicePlugin.StringService_VerifyStringsAsync(userId, toVerify, (uint)(toVerify == null ? 0 : toVerify.Length), ObjectVerifyStringsAsyncThunk, request.GetHandle());
-      return request.Validate(success); 
+      return request.Validate(TextSystems.StringServicePlugin.StringService_VerifyStringsAsync(userId, toVerify, (uint)(toVerify == null ? 0 : toVerify.Length), ObjectVerifyStringsAsyncThunk, request.GetHandle()));
     }
     
     [MonoPInvokeCallback(typeof(UnityAOT.ObjectResultCallback))]
