@@ -157,7 +157,7 @@ namespace TextSystems.Tests
             TextSystemsManager.OnVirtualKeyboardInput += keyboardThrower;
             using (FileStream noInput = File.OpenRead("/dev/null"))
             {
-                WithDescriptor(0, noInput, () => log = NativeStandardError(() => Assert.True(TextSystemsManager.VirtualKeyboardGetTextAsync("", "Name", "", 0))));
+                WithDescriptor(0, noInput, () => log = NativeStandardError(() => Assert.True(TextSystemsManager.VirtualKeyboardGetTextAsync("", "Name", "", (int)VirtualKeyboardInputScope.Default))));
             }
             TextSystemsManager.OnVirtualKeyboardInput -= keyboardThrower;
             Assert.Contains("keyboard broke", log);
